@@ -153,20 +153,17 @@ namespace SqlServerStandIn
             {
                 tx = db.BeginTransaction();
                 txId++;
-            }
-            else if (request == 7)
-                tx?.Commit();
-            else if (request == 8)
-                tx?.Rollback();
-            if (request == 5 || request == 7 || request == 8)
-            {
-                // ENVCHANGE 8 (begin) with the new descriptor, 9 (commit) or 10 (rollback) with the old one
-                w.Write(new byte[] { 0xE3, 11, 0, (byte)(request == 5 ? 8 : request + 2) });
-                if (request != 5) w.Write((byte)0);
-                w.Write((byte)8);
+                w.Write(new byte[] { 0xE3, 11, 0, 8, 8 });   // ENVCHANGE 8: the new descriptor
                 w.Write(txId);
-                if (request == 5) w.Write((byte)0);
-                else tx = null;
+                w.Write((byte)0);
+            }
+            else if (request == 7 || request == 8)
+            {
+                if (request == 7) tx?.Commit();
+                else tx?.Rollback();
+                tx = null;
+                w.Write(new byte[] { 0xE3, 11, 0, (byte)(request + 2), 0, 8 });   // ENVCHANGE 9 (commit) or 10 (rollback): the old descriptor
+                w.Write(txId);
             }
             Done(0xFD, 0, 0, 0);
         }
@@ -271,8 +268,9 @@ namespace SqlServerStandIn
             {
                 if (i < sql.Length && (sql[i] != ';' || raw.sqlite3_complete(sql.Substring(start, i + 1 - start)) == 0))
                     continue;
-                if (sql.Substring(start, Math.Min(i, sql.Length) - start).Trim().Length > 0)
-                    statements.Add(sql.Substring(start, Math.Min(i, sql.Length) - start));
+                string statement = sql.Substring(start, i - start);
+                if (statement.Trim().Length > 0)
+                    statements.Add(statement);
                 start = i + 1;
             }
             byte done = rpc ? (byte)0xFF : (byte)0xFD;
