@@ -25,7 +25,7 @@ if (!Exists(da, "Word"))
 foreach (string word in args)
 {
     var insert = new DataAccess.CommandStruct { CommandText = "INSERT INTO Word VALUES (@text, @added)", CommandType = CommandType.Text };
-    insert.Parameters = new IDataParameter[] { da.AddParameter("@text", DataAccess.DataType.Varchar, 100), da.AddParameter("@added", DataAccess.DataType.DateTime) };
+    insert.Parameters = new IDataParameter[] { new SqlParameter("@text", SqlDbType.NVarChar, 100), da.AddParameter("@added", DataAccess.DataType.DateTime) };
     insert.Parameters[0].Value = word;
     insert.Parameters[1].Value = DateTime.Now;
     da.ExecuteNonQuery(insert);

@@ -718,6 +718,7 @@ namespace Dorvitec.DB
                 foreach (DataColumn dc in dt.Columns)
                 {
                     cs.Parameters[n - 1] = AddParameter(string.Format("@p{0}", n), ConvertDataType(dc.DataType));
+                    if (dc.DataType == typeof(string)) cs.Parameters[n - 1].DbType = System.Data.DbType.String;
                     n++;
                 }
 
@@ -738,14 +739,16 @@ namespace Dorvitec.DB
             switch (type.FullName.ToLower())
             {
                 case "system.int32":
-                case "system.int64":
                     return "INT";
+                case "system.int64":
+                    return "BIGINT";
                 case "system.boolean":
                     return "BIT";
                 case "system.datetime":
                     return "DATETIME";
                 case "system.decimal":
                 case "system.double":
+                case "system.single":
                     return "FLOAT";
                 case "system.guid":
                     return "UniqueIdentifier";
@@ -760,14 +763,14 @@ namespace Dorvitec.DB
             {
                 case "system.int16":
                 case "system.int32":
-                case "system.int64":
-                case "system.single":
                 case "system.boolean": //为了支持bit列插入数据库时采用 convert(tinyint,@Parametername)语句报错的问题
                     return DataType.Integer;
                 case "system.datetime":
                     return DataType.DateTime;
+                case "system.int64":
                 case "system.decimal":
                 case "system.double":
+                case "system.single":
                     return DataType.Decimal;
                 case "system.guid":
                     return DataType.Guid;

@@ -40,7 +40,7 @@ namespace Dorvitec.DB.Tests
         [Fact]
         public void TypesMapToSqlTypesAndDataTypes()
         {
-            Assert.Equal("INT", DataAccess.ConvertToSqlType(typeof(long)));
+            Assert.Equal("BIGINT", DataAccess.ConvertToSqlType(typeof(long)));
             Assert.Equal("BIT", DataAccess.ConvertToSqlType(typeof(bool)));
             Assert.Equal("DATETIME", DataAccess.ConvertToSqlType(typeof(DateTime)));
             Assert.Equal("FLOAT", DataAccess.ConvertToSqlType(typeof(decimal)));

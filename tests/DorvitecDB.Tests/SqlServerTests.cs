@@ -87,14 +87,16 @@ namespace Dorvitec.DB.Tests
             dt.Columns.Add("M", typeof(decimal));
             dt.Columns.Add("G", typeof(Guid));
             dt.Columns.Add("B", typeof(bool));
+            dt.Columns.Add("L", typeof(long));
+            dt.Columns.Add("F", typeof(float));
             var g = Guid.NewGuid();
-            dt.Rows.Add(1, "one", new DateTime(2020, 1, 2), 1.5m, g, true);
-            dt.Rows.Add(2, DBNull.Value, new DateTime(2021, 3, 4, 5, 6, 7), 2m, Guid.NewGuid(), false);
+            dt.Rows.Add(1, "one 日本", new DateTime(2020, 1, 2), 1.5m, g, true, 5000000000L, 0.5f);
+            dt.Rows.Add(2, DBNull.Value, new DateTime(2021, 3, 4, 5, 6, 7), 2m, Guid.NewGuid(), false, 1L, 2f);
 
             string name = da.DataTableToSqlTmpTable(null, dt);
             Assert.StartsWith("##", name);
             var back = da.ExecuteQueryDataTable("SELECT * FROM [" + name + "] ORDER BY I");
-            Assert.Equal(new object[] { 1, "one", new DateTime(2020, 1, 2), 1.5, g, true }, back.Rows[0].ItemArray);
+            Assert.Equal(new object[] { 1, "one 日本", new DateTime(2020, 1, 2), 1.5, g, true, 5000000000L, 0.5 }, back.Rows[0].ItemArray);
             Assert.Equal(DBNull.Value, back.Rows[1]["S"]);
             Assert.Equal("Copy", da.DataTableToSqlTmpTable("Copy", dt.Copy()));
         }
