@@ -11,8 +11,8 @@ namespace Dorvitec.DB
         internal static string GetNameByClassAndMethodExcludeCore()
         {
             StackTrace st = new StackTrace();
-            string str_s1 = st.GetFrame(0)?.GetMethod()?.ReflectedType.Namespace;
-            return joinStringByClassNameAndMethodName(GetFirstOutSideMethod(st, str_s1, 1));
+            string strNamespace = st.GetFrame(0)?.GetMethod()?.ReflectedType.Namespace;
+            return joinStringByClassNameAndMethodName(GetFirstOutSideMethod(st, strNamespace, 1));
         }
 
         private static StackFrame GetFirstOutSideMethod(StackTrace st, string strNamespace, int index)

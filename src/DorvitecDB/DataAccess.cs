@@ -702,8 +702,8 @@ namespace Dorvitec.DB
             if (string.IsNullOrEmpty(tableName)) tableName = "##" + Guid.NewGuid().ToString("N");
             dt.TableName = tableName;
 
-            var cmtText = string.Format("CREATE TABLE [{0}] ({1})", tableName, sbCreateCmd.Remove(0, 1));
-            this.ExecuteNonQuery(cmtText);
+            var cmdText = string.Format("CREATE TABLE [{0}] ({1})", tableName, sbCreateCmd.Remove(0, 1));
+            this.ExecuteNonQuery(cmdText);
 
             //开始插入
             foreach (DataRow dr in dt.Rows)
