@@ -15,9 +15,9 @@ namespace Dorvitec.DB
 
             if (timeOutStr != null)
             {
-                if (timeOutStr.ToString().Trim() != "")
+                if (timeOutStr.Trim() != "")
                 {
-                    if (Regex.IsMatch(timeOutStr.ToString(), @"^[0-9]+$"))
+                    if (Regex.IsMatch(timeOutStr, @"^[0-9]+$"))
                     {
                         return Convert.ToInt32(timeOutStr);
                     }
