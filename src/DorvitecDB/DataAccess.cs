@@ -220,7 +220,7 @@ namespace Dorvitec.DB
             //如果没有缓存conn
             if (manualConnection)
             {
-                //加入到当前对矗
+                //加入到当前对象
                 connection = cnn;
             }
 
